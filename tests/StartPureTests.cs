@@ -28,12 +28,11 @@ public class StartPureTests : IDisposable {
   }
 
   // Writes an executable script under the given name in the temp folder and registers it as Chrome.
-  private string RegisterChrome(string name, string body, string format = "{0}") {
+  private void RegisterChrome(string name, string body, string format = "{0}") {
     string path = Path.Combine(temp, name);
     File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
     Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
     using (RegistryKey key = Registry.CurrentUser.CreateSubKey(AppPaths)) key.SetValue("", string.Format(format, path));
-    return path;
   }
 
   [Fact]
